@@ -1,0 +1,13 @@
+using SMARCLib.Core;
+using SMARCLib.Updater;
+using System.Windows;
+
+namespace SMARCUpdaterGui
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}

@@ -7,14 +7,14 @@ public struct IPKHeader
 {
     /// <summary>
     /// Reads one ar member header of fixed-width text fields, 60 bytes in all (16+12+6+6+8+10+2).
-    /// With the Header section it first checks the 8-byte archive signature.
+    /// With the Package section it first checks the 8-byte archive signature.
     /// </summary>
     public IPKHeader(Stream byteStream, IPKFileSection section)
     {
         var reader = new BinaryReader(byteStream, new UTF8Encoding());
         
         // Header
-        if (section == IPKFileSection.Header && new string(reader.ReadChars(8)) != "!<arch>\n")
+        if (section == IPKFileSection.Package && new string(reader.ReadChars(8)) != "!<arch>\n")
             throw new FormatException("Invalid IPK file signature");
         FileIdentifier = new string(reader.ReadChars(16)).Trim();
         // The numeric fields are space-padded decimal text; Trim removes the padding before
@@ -29,9 +29,9 @@ public struct IPKHeader
             throw new FormatException("Invalid IPK header, missing end character!");
         
         // Versioning header
-        if (section != IPKFileSection.Header) return;
+        if (section != IPKFileSection.Package) return;
         
-        // For the Header section, the first member's content must read "2.0". The single byte
+        // For the Package section, the first member's content must read "2.0". The single byte
         // after it is skipped as a newline.
         var versionCode = new string(reader.ReadChars(3));
         if (versionCode != "2.0")

@@ -24,7 +24,7 @@ public class IPKPackage
     private readonly Dictionary<string, string> _controlDict = new Dictionary<string, string>();
 
     /// <summary>
-    /// Raw control text; stays empty unless the package was loaded with FromFile.
+    /// Raw control text, from the file's control member or from the "opkg info" output.
     /// </summary>
     public string PackageInfo => _controlContents;
 
@@ -53,14 +53,15 @@ public class IPKPackage
     }
 
     /// <summary>
-    /// Creates an empty package description
+    /// Creates a package description from the text that "opkg info" prints
     /// </summary>
-    /// <param name="opkgInfo"></param>
-    /// <returns></returns>
+    /// <param name="opkgInfo">"Key: value" lines, as in a control file</param>
+    /// <returns>Package definition with Path null; fields the text lacks read "(unknown)"</returns>
     public static IPKPackage FromOpkgInfo(string opkgInfo)
     {
-        // The argument is ignored, so Path is null and every field reads "(unknown)".
-        return new IPKPackage();
+        var package = new IPKPackage { _controlContents = opkgInfo };
+        package.MapPackageInfoToDictionary();
+        return package;
     }
 
     /// <summary>

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using SMARCInfo = SMARCUpdaterGui.Views.SMARCInfo;
 
 namespace SMARCUpdaterGui
 {
@@ -36,7 +37,7 @@ namespace SMARCUpdaterGui
             }
 
             // Try set the path of the SOM
-            var somLocation = EngineLocation.Top;
+            var somLocation = EngineLocation.EngineA;
 
             if (File.Exists("Q8Serial.ini"))
             {
@@ -46,10 +47,10 @@ namespace SMARCUpdaterGui
                     var localiniparser = new IniParser();
                     localiniparser.Parse("Q8Serial.ini");
 
-                    // Only "B" in any case selects Bottom; a missing key, any other value or any
-                    // read error leaves Top.
+                    // Only "B" in any case selects EngineB; a missing key, any other value or any
+                    // read error leaves EngineA.
                     string topSlot = localiniparser.GetValue("Location", "Slot") ?? "A";
-                    somLocation = topSlot.ToUpper() == "B" ? EngineLocation.Bottom : EngineLocation.Top; // If this a A slot, it's the top
+                    somLocation = topSlot.ToUpper() == "B" ? EngineLocation.EngineB : EngineLocation.EngineA; // If this a A slot, it's the top
                 }
                 catch (Exception) { }
             }

@@ -51,7 +51,10 @@ public class SshUpdater : IUpdater
         // Logs in as root with SSH "none" authentication, using no password or key.
         var authenticationMethod = new NoneAuthenticationMethod("root");
         
-        _connectionInfo = new ConnectionInfo(ipAddress.ToString(), "root", authenticationMethod);
+        // SMARC_HOST and SMARC_PORT, where set, replace the module's address and port 22.
+        _connectionInfo = new ConnectionInfo(Environment.GetEnvironmentVariable("SMARC_HOST") ?? ipAddress.ToString(),
+            int.TryParse(Environment.GetEnvironmentVariable("SMARC_PORT"), out var port) ? port : 22,
+            "root", authenticationMethod);
     }
 
     public event EventHandler? ConnectionLost;

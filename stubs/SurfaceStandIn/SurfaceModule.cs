@@ -57,7 +57,7 @@ public class SurfaceModule
             {
                 if (request.RequestType != ChannelRequestTypes.Command)
                     return;
-                var command = request.Request.ConvertTo<CommandRequestMessage>().Command;
+                var command = request.Request.ConvertTo<CommandRequestMessage>().Command ?? "";
                 request.IsAuthorized = true;
                 request.ResponseContinuation = _ => Task.Run(() => RunAsync(stream, command));
             };

@@ -27,8 +27,9 @@ public struct TarFileHeader
         // caller's stream.
         var reader = new BinaryReader(byteStream, new UTF8Encoding());
 
-        FileName = Trim(reader.ReadChars(100));
-        FileMode = uint.Parse(Trim(reader.ReadChars(8)));
+        // Names are read as bytes, since a UTF-8 character may take several of the field's bytes.
+        FileName = Trim(Encoding.UTF8.GetChars(reader.ReadBytes(100)));
+        FileMode = Convert.ToUInt32(Trim(reader.ReadChars(8)), 8);
         UserId = Convert.ToUInt32(Trim(reader.ReadChars(8)), 8);
         GroupId = Convert.ToUInt32(Trim(reader.ReadChars(8)), 8);
         // Size is stored as octal text, for example "00000001750" gives 1000 bytes.
@@ -39,12 +40,12 @@ public struct TarFileHeader
 
         FileTypeFlag = reader.ReadByte();
 
-        FileName += Trim(reader.ReadChars(100));
+        byteStream.Seek(100, SeekOrigin.Current); //Link name
 
         // These seeks are absolute, so the header must begin at stream position 0.
         byteStream.Seek(0x159, SeekOrigin.Begin);
 
-        FilePath = Trim(reader.ReadChars(155));
+        FilePath = Trim(Encoding.UTF8.GetChars(reader.ReadBytes(155)));
 
         // Seek to the first byte of the file in the tar archive
         byteStream.Seek(512, SeekOrigin.Begin);

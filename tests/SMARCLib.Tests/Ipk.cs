@@ -5,8 +5,8 @@ using System.Text;
 namespace SMARCLib.Tests;
 
 /// <summary>
-/// Builds .ipk bytes: an ar archive of debian-binary, control.tar.gz (whose first entry is the
-/// control file) and data.tar.gz (entries ending in '/' are folders, the others empty files).
+/// Builds .ipk bytes: an ar archive of debian-binary, control.tar.gz (a "./" folder entry, then
+/// the control file) and data.tar.gz (entries ending in '/' are folders, the others empty files).
 /// </summary>
 internal static class Ipk
 {
@@ -18,7 +18,7 @@ internal static class Ipk
         var archive = new MemoryStream();
         archive.Write("!<arch>\n"u8);
         Member(archive, "debian-binary", "2.0\n"u8.ToArray());
-        Member(archive, "control.tar.gz", TarGz(new[] { "control" }, control));
+        Member(archive, "control.tar.gz", TarGz(new[] { "./", "./control" }, control));
         Member(archive, "data.tar.gz", TarGz(dataEntries, ""));
         return archive.ToArray();
     }

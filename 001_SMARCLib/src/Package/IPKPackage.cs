@@ -106,11 +106,19 @@ public class IPKPackage
 
             // Read the tar file's headers in order to extract the message contents
             var fileHeader = new TarFileHeader(tarArchive);
+            // Entries before the control file, such as the "./" folder, are skipped. TarFileHeader
+            // reads from position 0, so each next header starts a new stream over the rest.
+            while (fileHeader.FileName.TrimStart('.', '/') != "control")
+            {
+                var next = 512 + (int)(fileHeader.FileSize + 511) / 512 * 512;
+                tarArchive = new MemoryStream(tarArchive.ToArray(), next, (int)tarArchive.Length - next);
+                fileHeader = new TarFileHeader(tarArchive);
+            }
 
             // Create a new read buffer and use it to buffer the message contents
             var contents = new byte[fileHeader.FileSize];
-            // TarFileHeader leaves the stream at offset 512, so only the first archive entry is
-            // read as the control file.
+            // TarFileHeader leaves the stream at offset 512, where the control file's contents
+            // begin.
             readBytes = tarArchive.Read(contents);
             if (readBytes != fileHeader.FileSize)
             {

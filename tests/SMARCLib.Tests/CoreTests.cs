@@ -26,6 +26,13 @@ public class CoreTests
     }
 
     [Fact]
+    public void FlutterUpdateIsRequiredOnlyWhenTheInstalledFlutterIsOlder()
+    {
+        Assert.True(new SMARCApplication("app", currentFlutter: new Version(3, 7), availableFlutter: new Version(3, 10)).FlutterUpdateRequired);
+        Assert.False(new SMARCApplication("app", currentFlutter: new Version(3, 10), availableFlutter: new Version(3, 7)).FlutterUpdateRequired);
+    }
+
+    [Fact]
     public void SurfaceAddressesFollowTheSlotAndPosition()
     {
         Assert.Equal((IPAddress.Parse("169.254.12.3"), IPAddress.Parse("169.254.22.3")),

@@ -43,7 +43,7 @@ public class SMARCApplication
 
     public bool FlutterUpdateRequired =>
         AvailableFlutterVersion != null && CurrentFlutterVersion != null &&
-        CurrentFlutterVersion > AvailableFlutterVersion;
+        CurrentFlutterVersion < AvailableFlutterVersion;
 
     /// <summary>
     /// Basically a helper function to prettify the name currentVersion -> availableVersion

@@ -1,3 +1,4 @@
+using System.Formats.Tar;
 using SMARCLib.Core.Types;
 using SMARCLib.Package;
 using SMARCLib.Updater;
@@ -24,6 +25,18 @@ public class PackageTests : IDisposable
         Assert.Equal("base", package.Category);
         Assert.Equal(Ipk.Control("sd-meter-bridge", "1.4.2-r0"), package.PackageInfo);
         Assert.Equal(path, package.Path);
+    }
+
+    [Fact]
+    public void TarHeaderReadsTheModeAsOctal()
+    {
+        var tar = new MemoryStream();
+        using (var writer = new TarWriter(tar, TarEntryFormat.Ustar, true))
+            writer.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, "control")
+                { Mode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead });
+        tar.Position = 0;
+
+        Assert.Equal(Convert.ToUInt32("644", 8), new TarFileHeader(tar).FileMode);
     }
 
     [Fact]
@@ -66,13 +79,15 @@ public class PackageTests : IDisposable
     {
         Ipk.Write(_folder, "sd-meter-bridge", "1.4.2-r0");
         Ipk.Write(_folder, "sd-logger", "7");
+        Ipk.Write(_folder, "sd-relay", "2.1+git0");
 
         var applications = new SshUpdater(EngineLocation.EngineA, SurfaceLocation.Left, new LocalIPKRepository(_folder))
             .CurrentApplications;
 
-        Assert.Equal(new[] { "sd-meter-bridge", "sd-bank-switcher", "smarc-manager", "sd-logger" }, applications.Select(app => app.Name));
+        Assert.Equal(new[] { "sd-meter-bridge", "sd-bank-switcher", "smarc-manager" }, applications[..3].Select(app => app.Name));
+        Assert.Equal(new[] { "sd-logger", "sd-relay" }, applications[3..].Select(app => app.Name).Order());
         Assert.Equal(new Version(1, 4, 2), applications[0].Available);
         Assert.Null(applications[1].Available);
-        Assert.Equal(new Version(0, 0), applications[3].Available);
+        Assert.All(applications[3..], app => Assert.Equal(new Version(0, 0), app.Available));
     }
 }

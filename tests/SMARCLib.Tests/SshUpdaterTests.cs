@@ -16,7 +16,8 @@ public class SshUpdaterTests : IDisposable
     private readonly string _folder = Directory.CreateTempSubdirectory("smarc-module").FullName;
     private readonly CancellationTokenSource _stop = new();
     private readonly SurfaceModule _module =
-        new(new[] { Ipk.Build(Ipk.Control("sd-meter-bridge", "1.4.1-r0"), "./usr/", "./usr/share/flutter/sd-meter-bridge/3.7.1/") });
+        new(new[] { Ipk.Build(Ipk.Control("sd-meter-bridge", "1.4.1-r0"), "./usr/", "./usr/share/flutter/sd-meter-bridge/3.7.1/"),
+            Ipk.Build(Ipk.Control("sd-bank-switcher", "7"), "./usr/") });
     private readonly LocalIPKRepository _repository;
 
     public SshUpdaterTests()
@@ -77,8 +78,9 @@ public class SshUpdaterTests : IDisposable
         var applications = updater.CurrentApplications;
         Assert.Equal(new Version(1, 4, 1), applications[0].Current);
         Assert.Equal(new Version(3, 7, 1), applications[0].CurrentFlutterVersion);
-        Assert.Null(applications[1].Current);
+        Assert.Equal(new Version(0, 0), applications[1].Current);
         Assert.Null(applications[1].CurrentFlutterVersion);
+        Assert.Null(applications[2].Current);
     }
 
     [Fact]

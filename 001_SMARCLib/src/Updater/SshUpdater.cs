@@ -92,10 +92,11 @@ public class SshUpdater : IUpdater
             try
             {
                 // Only the text before the first hyphen is used, so "1.4.2-r0" becomes 1.4.2. A
-                // single component like "7" throws ArgumentException and falls back to 0.0.
+                // single component like "7" (ArgumentException) or a suffix like "1.4.2+git0"
+                // (FormatException) falls back to 0.0.
                 app.Available = new Version(ipk.Version.Split('-')[0]);
             }
-            catch (ArgumentException)
+            catch (Exception exception) when (exception is ArgumentException or FormatException)
             {
                 app.Available = new Version(0, 0);
             }
@@ -216,10 +217,10 @@ public class SshUpdater : IUpdater
             return null;
 
         var parsed = _versionRx.Match(cmd.Result);
-        // An unparsable version yields 0.0, so an installed package stays distinct from null
-        // (failed query or no Version line).
+        // An unparsable version, such as a single number, yields 0.0, so an installed package
+        // stays distinct from null (failed query or no Version line).
         if (parsed.Groups[1].Success)
-            return new Version(parsed.Groups[1].Value);
+            return Version.TryParse(parsed.Groups[1].Value, out var version) ? version : new Version(0, 0);
 
         return parsed.Groups[2].Success ? new Version(0, 0) : null;
     }

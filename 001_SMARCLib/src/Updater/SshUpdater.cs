@@ -149,7 +149,8 @@ public class SshUpdater : IUpdater
     {
         try
         {
-            // Connect
+            // Connect; a client from an earlier call is released first
+            _client?.Dispose();
             _client = new SshClient(_connectionInfo)
             {
                 KeepAliveInterval = TimeSpan.FromSeconds(5)
@@ -282,7 +283,7 @@ public class SshUpdater : IUpdater
                 return true;
             }
 
-            reporter?.Report(progress with {LastError = command.Result, Success = false});
+            reporter?.Report(progress with {LastError = command.Error, Success = false});
             return false;
         });
     }
@@ -356,8 +357,10 @@ public class SshUpdater : IUpdater
     /// <returns>True if the update and reboot was successful</returns>
     public async Task<bool> UpdateApplication(SMARCApplication[] apps, IProgress<IUpdateProgress>? reporter = null)
     {
-        // Upload the applications in parallel
-        await Task.WhenAll(apps.Select((application) => UploadIPK(GetIPKForApp(application), reporter)));
+        // Upload the applications in parallel; an upload failure has already been reported there.
+        var uploaded = await Task.WhenAll(apps.Select((application) => UploadIPK(GetIPKForApp(application), reporter)));
+        if (uploaded.Contains(false))
+            return false;
         
         // Install all the applications
         var ipkNames = apps.Select((app) => app.Name);
@@ -422,7 +425,7 @@ public class SshUpdater : IUpdater
             try
             {
                 // Each upload opens its own SCP connection, apart from the command client.
-                var uploader = new ScpClient(_connectionInfo);
+                using var uploader = new ScpClient(_connectionInfo);
                 uploader.Connect();
 
                 if (reporter != null)

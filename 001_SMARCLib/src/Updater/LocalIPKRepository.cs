@@ -19,8 +19,9 @@ public class LocalIPKRepository
                 continue;
             var package = IPKPackage.FromFile(file);
             var fileInfo = new FileInfo(file);
-            // Each file stays open for the repository's lifetime and is released in the finalizer.
-            var fileStream = fileInfo.Open(FileMode.Open);
+            // Each file stays open for reading for the repository's lifetime and is released in
+            // the finalizer; others may read it meanwhile.
+            var fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 
             // A later file for an equal package overwrites the earlier entry.
             _ipkStreams[package] = fileStream;

@@ -118,8 +118,10 @@ namespace SMARCUpdaterGui.Views
             }
             else if (val == 100)//finsished
             {
-                // Reaching 100 only turns the bar green; Value and IsIndeterminate stay as the
-                // previous call left them.
+                // Reaching 100 shows a full green bar.
+                view.UpdateProgressBar.IsIndeterminate = false;
+                view.UpdateProgressBar.Value = 100;
+
                 if (view.UpdateProgressBar.Foreground == greenProgress)
                     return;//Don't recreate all these brushes if they are fine
 

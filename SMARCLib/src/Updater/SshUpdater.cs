@@ -15,9 +15,9 @@ public class SshUpdater : IUpdater
     private readonly Dictionary<string, IPKPackage> _ipkMap = new();
     private readonly List<SMARCApplication> _applications = new()
     {
-        new SMARCApplication("sd-meter-bridge", null!, null, null, null),
-        new SMARCApplication("sd-bank-switcher", null!, null, null, null),
-        new SMARCApplication("smarc-manager", null!, null, null, null),
+        new SMARCApplication("sd-meter-bridge"),
+        new SMARCApplication("sd-bank-switcher"),
+        new SMARCApplication("smarc-manager"),
     };
 
     /// <summary>
@@ -44,9 +44,9 @@ public class SshUpdater : IUpdater
     /// <param name="surface">The surface with the engines</param>
     public SshUpdater(EngineLocation slot, SurfaceLocation surface)
     {
-        var (engineIp, diveplaneIp) = SurfaceAddress.GetIpAddressForSurface(surface);
-        // Slot 0 selects the engine address; any other slot selects the second address.
-        var ipAddress = (int) slot == 0 ? engineIp : diveplaneIp;
+        var (slotAIp, slotBIp) = SurfaceAddress.GetIpAddressForSurface(surface);
+        // EngineA selects the slot A address; any other slot selects the slot B address.
+        var ipAddress = slot == EngineLocation.EngineA ? slotAIp : slotBIp;
         
         // Logs in as root with SSH "none" authentication, using no password or key.
         var authenticationMethod = new NoneAuthenticationMethod("root");
@@ -82,7 +82,7 @@ public class SshUpdater : IUpdater
             }
             catch (InvalidOperationException)
             {
-                app = new SMARCApplication(ipk.Name, null!, null, null, null);
+                app = new SMARCApplication(ipk.Name);
                 _applications.Add(app);
             }
             
@@ -430,7 +430,6 @@ public class SshUpdater : IUpdater
 
                 if (reporter != null)
                 {
-                    lastProgress = new UploadingProgress(ipk.Name, destination);
                     uploader.Uploading += (_, args) =>
                     {
                         // Example: 512 of 2048 bytes gives 25. Record equality covers every
@@ -447,7 +446,7 @@ public class SshUpdater : IUpdater
                 var stream = _packageStream.TryGetValue(ipk, out var cachedStream) 
                     ? cachedStream : await _repository.GetIPKFile(ipk);
                 
-                uploader.Upload(stream, "/tmp/" + ipk.Name + ".ipk");
+                uploader.Upload(stream, destination);
                 
                 // Rewind so that a cached buffer is sent whole on the next upload.
                 stream.Seek(0, SeekOrigin.Begin);

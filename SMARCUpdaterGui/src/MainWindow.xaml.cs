@@ -44,12 +44,12 @@ namespace SMARCUpdaterGui
                 // Attempt to read the device ini file and determine the slot
                 try
                 {
-                    var localiniparser = new IniParser();
-                    localiniparser.Parse("Q8Serial.ini");
+                    var iniParser = new IniParser();
+                    iniParser.Parse("Q8Serial.ini");
 
                     // Only "B" in any case selects EngineB; a missing key, any other value or any
                     // read error leaves EngineA.
-                    string topSlot = localiniparser.GetValue("Location", "Slot") ?? "A";
+                    string topSlot = iniParser.GetValue("Location", "Slot") ?? "A";
                     somLocation = topSlot.ToUpper() == "B" ? EngineLocation.EngineB : EngineLocation.EngineA; // If this a A slot, it's the top
                 }
                 catch (Exception) { }
@@ -62,17 +62,17 @@ namespace SMARCUpdaterGui
             InitializeComponent();
 
             // Add the controls for the 3 surface types
-            SMARCInfo info1 = new SMARCInfo(new SshUpdater(somLocation, SurfaceLocation.Left, _repository), this);
-            info1.DeviceName = "Left Surface";
-            UpdatePanel.Children.Add(info1);
+            SMARCInfo leftInfo = new SMARCInfo(new SshUpdater(somLocation, SurfaceLocation.Left, _repository), this);
+            leftInfo.DeviceName = "Left Surface";
+            UpdatePanel.Children.Add(leftInfo);
 
-            SMARCInfo info2 = new SMARCInfo(new SshUpdater(somLocation, SurfaceLocation.Centre, _repository), this);
-            info2.DeviceName = "Centre Surface";
-            UpdatePanel.Children.Add(info2);
+            SMARCInfo centreInfo = new SMARCInfo(new SshUpdater(somLocation, SurfaceLocation.Centre, _repository), this);
+            centreInfo.DeviceName = "Centre Surface";
+            UpdatePanel.Children.Add(centreInfo);
 
-            SMARCInfo info3 = new SMARCInfo(new SshUpdater(somLocation, SurfaceLocation.Right, _repository), this);
-            info3.DeviceName = "Right Surface";
-            UpdatePanel.Children.Add(info3);
+            SMARCInfo rightInfo = new SMARCInfo(new SshUpdater(somLocation, SurfaceLocation.Right, _repository), this);
+            rightInfo.DeviceName = "Right Surface";
+            UpdatePanel.Children.Add(rightInfo);
         }
 
         private async void UpdateAllButton_Click(object sender, RoutedEventArgs e)
@@ -114,7 +114,7 @@ namespace SMARCUpdaterGui
 
             foreach (var control in UpdatePanel.Children)
             {
-                SMARCInfo info = (control as SMARCInfo);
+                SMARCInfo info = control as SMARCInfo;
 
                 if (info != null)
                     info.UpdateButton.IsEnabled = info.IsConnected && UpdateAllButton.IsEnabled;

@@ -135,7 +135,7 @@ namespace SMARCUpdaterGui.Views
                     view.UpdateProgressBar.Foreground = blueProgress;
 
                 // ProgressBar clamps values to its 0–100 range, e.g. 150 shows as full.
-                view.UpdateProgressBar.Value = (double)e.NewValue;
+                view.UpdateProgressBar.Value = val;
             }
         }
 
